@@ -35,7 +35,7 @@ namespace Filemon
         static string GetSaveGameConfigPath()
         {
             bool IsNewerThanVista = (Environment.OSVersion.Version.Major > 5);
-            string dir = IsNewerThanVista ? Environment.GetFolderPath(Environment.SpecialFolder.Personal) : Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            string dir = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             string result = IsNewerThanVista ? string.Format(@"{0}\Saved Games\Crysis2", dir) : string.Format(@"{0}\Crysis2", dir);
             if (!Directory.Exists(result))
                 result = string.Format(@"{0}\Saved Games\Crysis2", IsNewerThanVista ? Path.GetDirectoryName(dir) : dir);
