@@ -64,10 +64,9 @@ namespace Filemon
                 else
                     if (act == "1")
                     {
-                        string tmpf = Path.GetFileName(src);
                         // Backups are looked up by file name alone, so two entries sharing a name
                         // map to the same saved copy.
-                        string tmpFile = string.Format(@"{0}\{1}", dir, tmpf);
+                        string tmpFile = string.Format(@"{0}\{1}", dir, Path.GetFileName(src));
 
                         if (File.Exists(tmpFile))
                             File.Copy(tmpFile, src, true);  //original file was overwritten, so copy it back
