@@ -34,11 +34,11 @@ namespace Filemon
 
         static string GetSaveGameConfigPath()
         {
-            bool IsNewerThanVista = (Environment.OSVersion.Version.Major > 5);
+            bool isVistaOrNewer = Environment.OSVersion.Version.Major > 5;
             string dir = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            string result = IsNewerThanVista ? string.Format(@"{0}\Saved Games\Crysis2", dir) : string.Format(@"{0}\Crysis2", dir);
+            string result = isVistaOrNewer ? string.Format(@"{0}\Saved Games\Crysis2", dir) : string.Format(@"{0}\Crysis2", dir);
             if (!Directory.Exists(result))
-                result = string.Format(@"{0}\Saved Games\Crysis2", IsNewerThanVista ? Path.GetDirectoryName(dir) : dir);
+                result = string.Format(@"{0}\Saved Games\Crysis2", isVistaOrNewer ? Path.GetDirectoryName(dir) : dir);
             return result;
         }
         static void RestoreFiles(string xmlFile)
